@@ -25,7 +25,6 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimProfiler.Core;
 using ValheimProfiler.Core.Profiling;
-using ValheimProfiler.Core.UI;
 
 namespace ValheimProfiler.Tools.GeneralMethodProfiler
 {

@@ -18,7 +18,6 @@ using ValheimProfiler.UI;
 using HarmonyLib;
 using BepInEx;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
 using System;
 using System.Reflection;
@@ -279,9 +278,9 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             var rows=GetLayoutRows();
             _drawModColumnWidth=CalculateModColumnWidth();
             _drawClassColumnWidth=CalculateClassColumnWidth(rows);
-            // Frame view shows three value columns. The other view shows seven time columns and
+            // Frame budget view shows three value columns. The other view shows seven time columns and
             // four count columns, so at 82 px each that is 902 px.
-            float valueWidths=_profilerView==ProfilerViewMode.Frame ? _drawAvgTimeColumnWidth+_drawAvgCountColumnWidth+_drawAvgCallColumnWidth : _drawTimeColumnWidth*7f+_drawCountColumnWidth*4f;
+            float valueWidths=_profilerView==ProfilerView.Avg1s ? _drawAvgTimeColumnWidth+_drawAvgCountColumnWidth+_drawAvgCallColumnWidth : _drawTimeColumnWidth*7f+_drawCountColumnWidth*4f;
             // The method column takes whatever space is left after the fixed columns, but never
             // less than MethodColumnMinWidth. The available width is treated as at least 300.
             float fixedWidth=_drawModColumnWidth+valueWidths+_drawClassColumnWidth; float contentAvailable=Mathf.Max(300f,MainWindowWidth-WindowHorizontalPadding); float minimumInternal=Mathf.Max(MethodColumnMinWidth,contentAvailable-fixedWidth);

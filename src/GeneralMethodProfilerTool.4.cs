@@ -17,9 +17,7 @@ using System.Reflection;
 using System.Threading;
 using UnityEngine;
 using ValheimProfiler.Configuration;
-using ValheimProfiler.Contracts;
 using ValheimProfiler.Core;
-using ValheimProfiler.Core.Assembly;
 using ValheimProfiler.Core.Profiling;
 using ValheimProfiler.UI;
 namespace ValheimProfiler.Tools.GeneralMethodProfiler

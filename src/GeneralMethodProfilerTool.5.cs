@@ -734,10 +734,10 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
 
         /// <summary>
         /// Maps "Source" to Mod and "MethodType" to Class, then parses the value without regard to
-        /// case. Avg1s accepts Rank, Score, Avg1s, Last1s, Mod and Class. Other views accept Rank
-        /// or any value from PeakScore through Class in enum order. A name that does not parse or
-        /// is not allowed returns the fallback; for example, "source" in the Avg1s view returns
-        /// Mod.
+        /// case. Each view accepts the columns its header offers: Avg1s takes Mod, AvgMsPerFrame
+        /// through AvgCall, Class and Method; Max over 60 sec takes Mod, RawMax through GcSamples,
+        /// Class and Method. A name that does not parse or is not allowed returns the fallback; for
+        /// example, "source" in the Avg1s view returns Mod.
         /// </summary>
         private static TableSortColumn ParseSortColumn(string value, ProfilerView view, TableSortColumn fallback)
         {
@@ -750,16 +750,15 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             if (!Enum.TryParse(value, true, out parsed))
                 return fallback;
 
+            if (parsed == TableSortColumn.Mod || parsed == TableSortColumn.Class || parsed == TableSortColumn.Method)
+                return parsed;
             if (view == ProfilerView.Avg1s
-                && (parsed == TableSortColumn.Rank || parsed == TableSortColumn.Score
-                    || parsed == TableSortColumn.Avg1s || parsed == TableSortColumn.Last1s
-                    || parsed == TableSortColumn.Mod || parsed == TableSortColumn.Class))
+                && (parsed >= TableSortColumn.AvgMsPerFrame && parsed <= TableSortColumn.AvgCall))
             {
                 return parsed;
             }
             if (view != ProfilerView.Avg1s
-                && (parsed == TableSortColumn.Rank
-                    || (parsed >= TableSortColumn.PeakScore && parsed <= TableSortColumn.Class)))
+                && (parsed >= TableSortColumn.RawMax && parsed <= TableSortColumn.GcSamples))
             {
                 return parsed;
             }

@@ -402,7 +402,7 @@ internal sealed partial class GeneralMethodProfilerTool
             _profilerView = selectedProfilerView;
             // The frame budget view is stored as the literal "FrameBudget", and any other view is
             // stored under its enum name.
-            _app.Config.GeneralMethodProfilerView.Value = _profilerView == ProfilerView.FrameBudget
+            _app.Config.GeneralMethodProfilerView.Value = _profilerView == ProfilerView.Avg1s
                 ? "FrameBudget"
                 : _profilerView.ToString();
             MarkViewDirty();

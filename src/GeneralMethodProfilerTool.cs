@@ -396,12 +396,12 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
         }
 
         /// <summary>
-        /// The Recent view refreshes ten times per second; every other view refreshes once per
-        /// second.
+        /// The Frame budget view refreshes ten times per second; every other view refreshes once
+        /// per second.
         /// </summary>
         private float GetRefreshInterval(ProfilerView view)
         {
-            return view == ProfilerView.Recent
+            return view == ProfilerView.Avg1s
                 ? 0.1f
                 : 1.0f;
         }
@@ -452,8 +452,8 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             _lastRenderedProfilerView = _profilerView;
             _lastRenderedGroupByMod = _groupByMod;
             _viewDirty = false;
-            // For example, rebuilding the Recent view at now = 5.0 schedules the next rebuild for
-            // 5.1.
+            // For example, rebuilding the Frame budget view at now = 5.0 schedules the next rebuild
+            // for 5.1.
             _nextViewRefreshTime = now + refreshInterval;
         }
 
