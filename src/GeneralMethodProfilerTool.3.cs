@@ -278,8 +278,8 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             var rows=GetLayoutRows();
             _drawModColumnWidth=CalculateModColumnWidth();
             _drawClassColumnWidth=CalculateClassColumnWidth(rows);
-            // Frame budget view shows three value columns. The other view shows seven time columns and
-            // four count columns, so at 82 px each that is 902 px.
+            // Frame budget view shows three value columns. The other view shows seven time columns
+            // and four count columns, so at 82 px each that is 902 px.
             float valueWidths=_profilerView==ProfilerView.Avg1s ? _drawAvgTimeColumnWidth+_drawAvgCountColumnWidth+_drawAvgCallColumnWidth : _drawTimeColumnWidth*7f+_drawCountColumnWidth*4f;
             // The method column takes whatever space is left after the fixed columns, but never
             // less than MethodColumnMinWidth. The available width is treated as at least 300.
