@@ -2,7 +2,8 @@
  * The tests' plugin of test data. While Jobs.Enabled is set, its Update runs Jobs.Frame, whose
  * methods nest, recurse, throw and collect garbage at costs the tests know. A struct method, an
  * iterator, the plugin's Update message and a Harmony patch class's Prefix are methods the
- * profiler excludes.
+ * profiler excludes. Network.Send takes a type of a soft dependency that is not deployed, so its
+ * signature can't be read.
  */
 using System;
 using System.Collections.Generic;
@@ -99,6 +100,13 @@ namespace TestMod
         public static IEnumerable<int> Numbers()
         {
             yield return 1;
+        }
+    }
+
+    public static class Network
+    {
+        public static void Send(SoftDependency.Packet packet)
+        {
         }
     }
 

@@ -50,6 +50,16 @@ namespace ValheimProfiler.Tests
         }
 
         [Fact]
+        public void AMethodWhoseSignatureCannotBeReadIsCountedAndTheOthersAreListed()
+        {
+            using Game game = new Game();
+            game.Open();
+            Assert.Contains("Methods: 1018. Available: 1007. Metadata failures: 0 assemblies, 0 classes, 1 methods.", game.Screen);
+            Assert.Contains("Discovery: Metadata failures: 0 assemblies, 0 classes, 1 methods. Failures: 1.", game.Log);
+            Assert.Contains("TestMod.Network::Send - Could not inspect method", game.Click("Skipped methods (1)").Screen);
+        }
+
+        [Fact]
         public void PickerFiltersChangeTheRowsAndAreSavedAfterTheDelay()
         {
             using Game game = new Game();

@@ -68,7 +68,9 @@ namespace ValheimProfiler.Core.Profiling
 
         private void Write(Operation operation)
         {
-            string line = _toolName + " " + operation.Name + ": " + (operation.SummaryText ?? "completed.")
+            // An operation that failed and has no summary says so rather than "completed.".
+            string summary = operation.SummaryText ?? (operation.Failures.Count > 0 ? "failed." : "completed.");
+            string line = _toolName + " " + operation.Name + ": " + summary
                 + " Failures: " + operation.Failures.Count + ". Skipped: " + operation.Skips.Count + ".";
             if (operation.Problem || operation.Failures.Count > 0)
                 _logger.LogWarning(line);
@@ -95,7 +97,7 @@ namespace ValheimProfiler.Core.Profiling
                 List<string> lines = new List<string>
                 {
                     _toolName + " - " + operation.Name + " report, " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                    "Summary: " + (operation.SummaryText ?? "completed."),
+                    "Summary: " + summary,
                     string.Empty,
                     "Failures: " + operation.Failures.Count
                 };
@@ -148,12 +150,12 @@ namespace ValheimProfiler.Core.Profiling
 
             internal void MethodFailure(MethodBase method, string message, Exception error)
             {
-                MetadataFailure(method == null ? "General" : InstrumentationSafety.GetSignature(method), message, error);
+                MetadataFailure(method == null ? "General" : InstrumentationSafety.GetSignatureOrName(method), message, error);
             }
 
             internal void Skipped(MethodBase method, string reason)
             {
-                Skips.Add(new KeyValuePair<string, string>(InstrumentationSafety.GetSignature(method), reason));
+                Skips.Add(new KeyValuePair<string, string>(InstrumentationSafety.GetSignatureOrName(method), reason));
             }
 
             internal void Summary(string text, bool problem)

@@ -15,7 +15,8 @@ namespace ValheimProfiler.Core.Profiling
         internal sealed class Entry
         {
             /// <summary>
-            /// The method's signature, or "General" when the failure names no method.
+            /// The method's signature (or, when it can't be read, its type and name), or "General"
+            /// when the failure names no method.
             /// </summary>
             internal string Subject;
             internal string Message;
@@ -47,7 +48,7 @@ namespace ValheimProfiler.Core.Profiling
 
         private static string GetSubject(MethodBase method)
         {
-            return method == null ? "General" : InstrumentationSafety.GetSignature(method);
+            return method == null ? "General" : InstrumentationSafety.GetSignatureOrName(method);
         }
     }
 }

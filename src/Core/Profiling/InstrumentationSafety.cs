@@ -50,6 +50,22 @@ namespace ValheimProfiler.Core.Profiling
         }
 
         /// <summary>
+        /// The signature, or the declaring type's full name, "::" and the method name when the
+        /// signature can't be read, for example when a parameter type's assembly is missing.
+        /// </summary>
+        internal static string GetSignatureOrName(MethodBase method)
+        {
+            try
+            {
+                return GetSignature(method);
+            }
+            catch (Exception)
+            {
+                return method.DeclaringType?.FullName + "::" + method.Name;
+            }
+        }
+
+        /// <summary>
         /// A readable C# name, for example "List&lt;string&gt;", "int[]" or "ref int".
         /// </summary>
         internal static string GetTypeName(Type type)
