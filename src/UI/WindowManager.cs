@@ -1,6 +1,6 @@
 /*
- * Keeps the registered tool windows in drawing order and draws the ones their tools want shown;
- * the last one drawn is on top.
+ * Keeps the registered tool windows, draws the ones their tools want shown and raises one above
+ * the others through the engine's focus order.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -20,10 +20,12 @@ namespace ValheimProfiler.UI
             return window;
         }
 
+        /// <summary>
+        /// Raises the window in the GUI pass that asks for it; its callers run inside OnGUI.
+        /// </summary>
         internal void BringToFront(ProfilerWindow window)
         {
-            if (_windows.Remove(window))
-                _windows.Add(window);
+            GUI.BringWindowToFront(window.WindowId);
         }
 
         /// <summary>

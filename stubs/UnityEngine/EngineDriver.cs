@@ -4,10 +4,12 @@
  * every behaviour, then runs one OnGUI pass. The GUI stand-in hands every control of that pass to
  * this class, which records it as screen text and answers the one click and the one typing queued
  * for the pass. Between BeginHorizontal and EndHorizontal, controls share a line joined by " | ";
- * controls at absolute rects share a line while their rects stay on the same row.
+ * controls at absolute rects share a line while their rects stay on the same row. Windows are
+ * drawn in call order, except that raised windows come last, the last raised on top.
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 
@@ -28,11 +30,14 @@ namespace UnityEngine
         private static readonly Queue<QueuedInput> _queuedClicks = new Queue<QueuedInput>();
         private static readonly Queue<QueuedInput> _queuedTyping = new Queue<QueuedInput>();
         private static readonly List<string> _lines = new List<string>();
+        private static readonly List<int?> _lineWindows = new List<int?>();
+        private static readonly List<int> _raisedWindows = new List<int>();
         private static readonly Dictionary<string, int> _controlCounts = new Dictionary<string, int>(StringComparer.Ordinal);
         private static readonly StringBuilder _line = new StringBuilder();
         private static QueuedInput _click;
         private static QueuedInput _typing;
         private static string _lastLabel;
+        private static int? _window;
         private static int _horizontalDepth;
         private static bool _absoluteLine;
         private static float _lineTop;
@@ -88,17 +93,22 @@ namespace UnityEngine
                 Invoke(behaviour, "Update");
 
             _lines.Clear();
+            _lineWindows.Clear();
             _line.Clear();
             _controlCounts.Clear();
             _horizontalDepth = 0;
             _absoluteLine = false;
             _lastLabel = null;
+            _window = null;
             _click = _queuedClicks.Count > 0 ? _queuedClicks.Dequeue() : null;
             _typing = _queuedTyping.Count > 0 ? _queuedTyping.Dequeue() : null;
             foreach (MonoBehaviour behaviour in _behaviours.ToArray())
                 Invoke(behaviour, "OnGUI");
             EndLine();
-            ScreenText = string.Join(Environment.NewLine, _lines);
+            // A stable sort: lines outside windows and windows never raised keep their order.
+            ScreenText = string.Join(Environment.NewLine, Enumerable.Range(0, _lines.Count)
+                .OrderBy(line => _lineWindows[line].HasValue ? _raisedWindows.IndexOf(_lineWindows[line].Value) : -1)
+                .Select(line => _lines[line]));
         }
 
         /// <summary>
@@ -112,15 +122,29 @@ namespace UnityEngine
             _queuedKeys.Clear();
             _queuedClicks.Clear();
             _queuedTyping.Clear();
+            _raisedWindows.Clear();
             FocusedControl = null;
         }
 
         internal static bool IsKeyDown(KeyCode key) => _keysDown.Contains(key);
 
-        internal static void WindowStarted(string title)
+        internal static void WindowStarted(int id, string title)
         {
             EndLine();
-            _lines.Add("=== " + title + " ===");
+            _window = id;
+            AddLine("=== " + title + " ===");
+        }
+
+        internal static void WindowEnded()
+        {
+            EndLine();
+            _window = null;
+        }
+
+        internal static void BringWindowToFront(int id)
+        {
+            _raisedWindows.Remove(id);
+            _raisedWindows.Add(id);
         }
 
         internal static void BeginHorizontal()
@@ -141,7 +165,7 @@ namespace UnityEngine
         internal static void EndLine()
         {
             if (_line.Length > 0)
-                _lines.Add(_line.ToString());
+                AddLine(_line.ToString());
             _line.Clear();
             _absoluteLine = false;
         }
@@ -184,6 +208,12 @@ namespace UnityEngine
             }
             Append(null, "{" + text + "}" + (GUI.enabled ? string.Empty : " (disabled)"));
             return text;
+        }
+
+        private static void AddLine(string line)
+        {
+            _lines.Add(line);
+            _lineWindows.Add(_window);
         }
 
         private static void Append(Rect? position, string text)

@@ -131,10 +131,13 @@ namespace UnityEngine
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
-            EngineDriver.WindowStarted(text);
+            EngineDriver.WindowStarted(id, text);
             func(id);
+            EngineDriver.WindowEnded();
             return clientRect;
         }
+
+        public static void BringWindowToFront(int windowID) => EngineDriver.BringWindowToFront(windowID);
 
         public static void DragWindow()
         {

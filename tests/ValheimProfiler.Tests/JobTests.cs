@@ -324,7 +324,8 @@ namespace ValheimProfiler.Tests
         {
             using Game game = new Game(Flat);
             game.Open().Select(Game.JobsSearch).StartProfiling().RunJobs(2).Click("Call tree");
-            Assert.Contains("=== General Method Profiler - Call tree ===", game.Screen);
+            int main = game.Screen.IndexOf("=== General Method Profiler ===");
+            Assert.InRange(game.Screen.IndexOf("=== General Method Profiler - Call tree ==="), main + 1, int.MaxValue);
             game.Click("Close");
             Assert.DoesNotContain("=== General Method Profiler", game.Screen);
             Assert.Contains("[ ] General Method Profiler | active", game.Screen);
