@@ -3,7 +3,8 @@
  * the tests add behaviours and run frames here: each frame raises Time.frameCount, calls Update on
  * every behaviour, then runs one OnGUI pass. The GUI stand-in hands every control of that pass to
  * this class, which records it as screen text and answers the one click and the one typing queued
- * for the pass. Between BeginHorizontal and EndHorizontal, controls share a line joined by " | ";
+ * for the pass, and writes to standard error a click or typing that matched nothing, as it does
+ * an exception of a pass. Between BeginHorizontal and EndHorizontal, controls share a line joined by " | ";
  * controls at absolute rects share a line while their rects stay on the same row. Windows are
  * drawn in call order, except that raised windows come last, the last raised on top.
  */
@@ -105,6 +106,10 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in _behaviours.ToArray())
                 Invoke(behaviour, "OnGUI");
             EndLine();
+            if (_click != null)
+                Console.Error.WriteLine("No control matched the click on " + _click.Name + "#" + _click.Index);
+            if (_typing != null)
+                Console.Error.WriteLine("No field matched the typing after " + _typing.Name);
             // A stable sort: lines outside windows and windows never raised keep their order.
             ScreenText = string.Join(Environment.NewLine, Enumerable.Range(0, _lines.Count)
                 .OrderBy(line => _lineWindows[line].HasValue ? _raisedWindows.IndexOf(_lineWindows[line].Value) : -1)

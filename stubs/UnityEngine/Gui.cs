@@ -11,14 +11,12 @@ namespace UnityEngine
 {
     public enum TextClipping
     {
-        Overflow,
         Clip
     }
 
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
         MiddleLeft,
         MiddleCenter
     }
@@ -39,8 +37,6 @@ namespace UnityEngine
             this.text = text;
             this.tooltip = tooltip;
         }
-
-        public static GUIContent none => new GUIContent(string.Empty);
     }
 
     public class GUIStyleState
@@ -124,7 +120,7 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
 
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
         public static bool enabled { get; set; } = true;
         public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;

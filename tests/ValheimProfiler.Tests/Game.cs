@@ -26,7 +26,9 @@ namespace ValheimProfiler.Tests
         internal const string JobsKey = "tests.TestMod|TestMod|TestMod.dll|";
 
         private readonly TextWriter _console = Console.Out;
+        private readonly TextWriter _consoleErrors = Console.Error;
         private readonly StringWriter _log = new StringWriter();
+        private readonly StringWriter _errors = new StringWriter();
 
         internal Game(string settings = null, params string[] selection)
         {
@@ -36,6 +38,7 @@ namespace ValheimProfiler.Tests
             if (selection.Length > 0)
                 File.WriteAllLines(SelectionPath, selection);
             Console.SetOut(_log);
+            Console.SetError(_errors);
             Start();
         }
 
@@ -56,7 +59,7 @@ namespace ValheimProfiler.Tests
         internal Game Frames(int count)
         {
             for (int i = 0; i < count; i++)
-                EngineDriver.RunFrame();
+                Frame();
             return this;
         }
 
@@ -90,7 +93,7 @@ namespace ValheimProfiler.Tests
             Stopwatch clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
             {
-                EngineDriver.RunFrame();
+                Frame();
                 Thread.Sleep(5);
             }
             return this;
@@ -102,7 +105,7 @@ namespace ValheimProfiler.Tests
             while (!Screen.Contains(text))
             {
                 Assert.True(clock.Elapsed.TotalSeconds < 30, "Never shown: " + text + "\n" + Screen);
-                EngineDriver.RunFrame();
+                Frame();
             }
             return this;
         }
@@ -165,6 +168,7 @@ namespace ValheimProfiler.Tests
         {
             EngineDriver.Quit();
             Console.SetOut(_console);
+            Console.SetError(_consoleErrors);
             Jobs.Enabled = false;
             Jobs.Throw = false;
             Jobs.Collect = false;
@@ -176,6 +180,15 @@ namespace ValheimProfiler.Tests
             catch (IOException)
             {
             }
+        }
+
+        /// <summary>
+        /// Fails the test when the pass threw or a queued click or typing matched nothing.
+        /// </summary>
+        private void Frame()
+        {
+            EngineDriver.RunFrame();
+            Assert.True(_errors.ToString().Length == 0, _errors + "\n" + Screen);
         }
 
         private void Start()

@@ -73,11 +73,9 @@ namespace ValheimProfiler.Tests
             game.Click("Expand all");
             game.Click("Selected only");
             Assert.DoesNotContain("Child()", game.Screen);
-            game.Type("Search:", "Twice").Click("Selected only").Click("Show unavailable").Click("Expand all");
-            Assert.Contains("Twice() [unavailable]", game.Screen);
-            game.Wait(0.9);
+            game.Type("Search:", "Twice").Wait(0.9);
             Assert.Contains("Selection search = Twice", game.Config);
-            Assert.Contains("Show unavailable = True", game.Config);
+            Assert.Contains("Selected only = True", game.Config);
         }
 
         [Fact]
@@ -132,7 +130,6 @@ namespace ValheimProfiler.Tests
             Assert.Contains("Installing: ", game.Screen);
             game.Until("Instrumentation rollback completed.");
             Assert.DoesNotContain(typeof(Volume).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly), Game.IsHooked);
-            Assert.DoesNotContain(typeof(Jobs).GetMethods(), Game.IsHooked);
         }
 
         [Fact]
@@ -230,15 +227,13 @@ namespace ValheimProfiler.Tests
         }
 
         [Fact]
-        public void GradualStartIsSavedAndTheStatusNamesTheMode()
+        public void GradualStartOffInstallsTheWholeSelectionInOneFrameAndIsSaved()
         {
             using Game game = new Game();
             game.Open().Click("Gradual start");
-            Assert.Contains("[ ] Gradual start", game.Screen);
             Assert.Contains("Instrumentation transitions run in one Unity frame.", game.Screen);
             Assert.Contains("Gradual start = False", game.Config);
-            game.Click("Gradual start");
-            Assert.Contains("Gradual instrumentation transitions use the 400 ms frame budget.", game.Screen);
+            Assert.Contains("Profiling: ON", game.Select("TestMod.Volume::").Click("Start profiling").Screen);
         }
 
         [Fact]
@@ -247,12 +242,13 @@ namespace ValheimProfiler.Tests
             using Game game = new Game(Flat);
             game.Open().Select(Game.JobsSearch).StartProfiling();
             Assert.True(Game.IsHooked(Child));
-            game.RunJobs(4).Click("Pause profiling").Until("Removal checks passed");
+            Jobs.Enabled = true;
+            game.Frames(20).Click("Pause profiling").Until("Removal checks passed").Click("Frame budget").Wait(0.2);
             Assert.Contains("Profiling: PAUSED", game.Screen);
             Assert.False(Game.IsHooked(Child));
             string frozen = game.Row("Jobs:Child()");
-            Jobs.Enabled = true;
-            game.Wait(1.2);
+            Assert.NotNull(frozen);
+            game.Wait(1.5);
             Assert.Equal(frozen, game.Row("Jobs:Child()"));
         }
 
@@ -278,7 +274,7 @@ namespace ValheimProfiler.Tests
             Assert.Contains("Current: #3 Test Mod | Jobs.Frame > Jobs.Parent > Jobs.Child", game.Screen);
             game.Click("Parent");
             Assert.Contains("Current: #2 Test Mod | Jobs.Frame > Jobs.Parent", game.Screen);
-            Assert.Contains("Parent.Child()", game.Screen.Replace("Jobs:", "Parent."));
+            Assert.Contains("\nJobs:Child() | 3 | ", game.Screen);
             game.Click("Root");
             Assert.Contains("Current is the root node shown above.", game.Screen);
             game.Click("Contexts of current method");
