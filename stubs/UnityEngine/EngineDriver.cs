@@ -4,9 +4,9 @@
  * every behaviour, then runs one OnGUI pass. The GUI stand-in hands every control of that pass to
  * this class, which records it as screen text and answers the one click and the one typing queued
  * for the pass, and writes to standard error a click or typing that matched nothing, as it does
- * an exception of a pass. Between BeginHorizontal and EndHorizontal, controls share a line joined by " | ";
- * controls at absolute rects share a line while their rects stay on the same row. Windows are
- * drawn in call order, except that raised windows come last, the last raised on top.
+ * an exception of a pass. Between BeginHorizontal and EndHorizontal, controls share a line joined
+ * by " | "; controls at absolute rects share a line while their rects stay on the same row.
+ * Windows are drawn in call order, except that raised windows come last, the last raised on top.
  */
 using System;
 using System.Collections.Generic;
