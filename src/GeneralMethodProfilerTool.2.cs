@@ -161,9 +161,9 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             {
                 try
                 {
-                    // If hook removal cannot be verified, discovery stops here and _listReady
-                    // stays false.
-                    if (!StopProfilingInternal(false)) return;
+                    // If hook removal cannot be verified, discovery stops here, its log line says
+                    // it did not run, and _listReady stays false.
+                    if (!StopProfilingInternal(false)) { operation.Summary("Not run. " + _status, true); return; }
                     _status = "Scanning BepInEx plugin assemblies...";
                     // Current checkbox states are kept by key, so a rescan does not lose choices
                     // the user has not saved yet.
@@ -396,9 +396,10 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
                 foreach (GeneralMethodEntry entry in _methodsByKey.Values)
                 {
                     entry.Contexts.Clear();
-                    // During profiling, existing Stat objects are reset in place; when idle, they
-                    // are dropped.
-                    if (_profilingActive) entry.Stat?.Reset();
+                    // During profiling or a transition, existing Stat objects are reset in place,
+                    // so methods hooked by a start in progress keep theirs; when idle, they are
+                    // dropped.
+                    if (_profilingActive || IsTransitioning) entry.Stat?.Reset();
                     else entry.Stat = null;
                 }
                 _roots.Clear();

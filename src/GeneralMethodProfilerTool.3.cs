@@ -254,7 +254,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             bool toggled=ProfilerGui.Toggle(_theme,new Rect(x,rect.y,20f,rect.height),selected,new GUIContent(string.Empty,row.Tooltip),_labelStyle); GUI.enabled=wasEnabled;
             // Checking selects only available members, while unchecking clears all of them.
             if (toggled!=selected) { foreach (var entry in row.Entries) if (!toggled || entry.UnsupportedReason==null) entry.Selected=toggled; SelectionChanged(); }
-            x+=22f; var labelStyle=row.Kind==SelectionRowKind.Type && row.SelectedCount>0 ? _headerLabelStyle : _labelStyle;
+            x+=22f; var labelStyle=row.Kind==SelectionRowKind.Group && row.SelectedCount>0 ? _headerLabelStyle : _labelStyle;
             clicked |= GUI.Button(new Rect(x,rect.y,rect.xMax-x,rect.height),new GUIContent(row.Text,row.Tooltip),labelStyle);
             // Both the arrow and the label toggle expansion.
             if (clicked) { if (row.Kind==SelectionRowKind.Type) row.TypeEntry.Expanded=!row.Expanded; else _selectionGroupExpanded[row.Key]=!row.Expanded; MarkSelectionRowsDirty(); }

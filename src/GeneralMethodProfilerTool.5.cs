@@ -89,9 +89,10 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             try
             {
                 // Hooks from an earlier session must be gone before a new plan is built; if that
-                // cleanup fails, the start is abandoned.
+                // cleanup fails, the start is abandoned and its log line says it did not run.
                 if (!StopProfilingInternal(false))
                 {
+                    _transitionLog.Summary("Not run. " + _status, true);
                     EndTransitionLog();
                     return;
                 }

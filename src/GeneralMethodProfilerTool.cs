@@ -457,7 +457,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             _nextViewRefreshTime = now + refreshInterval;
         }
 
-        private float TreeContentWidth => TreeNameWidth + (GroupToggleWidth * TreeNumberWidth) + TreeOpenWidth;
+        private float TreeContentWidth => TreeNameWidth + (TreeNumberColumns * TreeNumberWidth) + TreeOpenWidth;
 
         /// <summary>
         /// A method with exactly one recorded context opens straight at that node. Otherwise the
@@ -752,9 +752,10 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
         }
 
         /// <summary>
-        /// Every column sorts descending, so Name runs Z to A, and Self sorts by average self time
-        /// per call. Ties fall back to ascending node Id, which keeps equal rows in the same order
-        /// across refreshes.
+        /// Every column sorts descending, so Name runs Z to A over the name each row shows (the
+        /// path in the context list, the method among children), and Self sorts by average self
+        /// time per call. Ties fall back to ascending node Id, which keeps equal rows in the same
+        /// order across refreshes.
         /// </summary>
         private List<TreeNodeView> SortTreeRows(IEnumerable<TreeNodeView> rows)
         {
@@ -763,7 +764,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
                 TreeSortColumn.Self => rows.OrderByDescending(row => row.Calls > 0 ? row.SelfMs / row.Calls : 0d),
                 TreeSortColumn.Calls => rows.OrderByDescending(row => row.Calls),
                 TreeSortColumn.RawMax => rows.OrderByDescending(row => row.Snapshot.MaxSnapshot.RawMaxMs),
-                TreeSortColumn.Name => rows.OrderByDescending(row => row.Path, StringComparer.OrdinalIgnoreCase),
+                TreeSortColumn.Name => rows.OrderByDescending(row => _treeSelectedNode == null ? row.Path : GetMethodDisplayName(row.Node.Entry), StringComparer.OrdinalIgnoreCase),
                 _ => rows.OrderByDescending(row => row.InclusiveMs)
             };
             return sorted.ThenBy(row => row.Node.Id).ToList();

@@ -130,6 +130,14 @@ namespace ValheimProfiler.Tests
             Assert.Contains("Installing: ", game.Screen);
             game.Until("Instrumentation rollback completed.");
             Assert.DoesNotContain(typeof(Volume).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly), Game.IsHooked);
+
+            // Recurse(int) is hooked in the first frame; a reset in the next must not lose its stat.
+            game.Type("Search:", Game.JobsSearch).Click("Enable visible").Click("Profiler");
+            UnityEngine.EngineDriver.Click("Start profiling");
+            game.Frames(1).Click("Ignore gc allocations");
+            Assert.Contains("Installing: ", game.Screen);
+            game.Until("Profiling: ON").RunJobs(2);
+            Assert.NotNull(game.Row("Jobs:Recurse(int)"));
         }
 
         [Fact]
@@ -266,6 +274,7 @@ namespace ValheimProfiler.Tests
         public void CallTreeOpensAContextAndNavigates()
         {
             using Game game = new Game(Flat);
+            Jobs.Collect = true;
             game.Open().Select(Game.JobsSearch).StartProfiling().RunJobs(3);
             string[] rows = game.Screen.Split('\n').Where(line => line.Contains("Call tree")).ToArray();
             game.Click("Call tree#" + (System.Array.FindIndex(rows, row => row.Contains("Jobs:Child()")) + 1));
@@ -277,6 +286,8 @@ namespace ValheimProfiler.Tests
             Assert.Contains("\nJobs:Child() | 3 | ", game.Screen);
             game.Click("Root");
             Assert.Contains("Current is the root node shown above.", game.Screen);
+            game.Click("Context / method");
+            Assert.InRange(game.Screen.IndexOf("\nJobs:Thrower() | "), 0, game.Screen.IndexOf("\nJobs:Collector() | "));
             game.Click("Contexts of current method");
             Assert.Contains("Choose a context: Frame()", game.Screen);
             game.Click("Open");
