@@ -131,11 +131,12 @@ namespace ValheimProfiler.Tests
             game.Until("Instrumentation rollback completed.");
             Assert.DoesNotContain(typeof(Volume).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly), Game.IsHooked);
 
-            // Recurse(int) is hooked in the first frame; a reset in the next must not lose its stat.
+            // Recurse(int) comes first in the plan: a reset while the start goes on keeps its stat.
             game.Type("Search:", Game.JobsSearch).Click("Enable visible").Click("Profiler");
             UnityEngine.EngineDriver.Click("Start profiling");
-            game.Frames(1).Click("Ignore gc allocations");
-            Assert.Contains("Installing: ", game.Screen);
+            game.Frames(1);
+            UnityEngine.EngineDriver.Click("Ignore gc allocations");
+            Assert.Contains("Installing: ", game.Frames(1).Screen);
             game.Until("Profiling: ON").RunJobs(2);
             Assert.NotNull(game.Row("Jobs:Recurse(int)"));
         }
