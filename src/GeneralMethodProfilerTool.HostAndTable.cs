@@ -124,7 +124,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
         /// </summary>
         private bool IsTransitioning
         {
-            get { return _instrumentationTransition != 0; }
+            get { return _instrumentationTransition != InstrumentationTransition.None; }
         }
 
         private string _transitionCurrentMethod = string.Empty;
@@ -328,7 +328,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
         {
             float width = _headerLabelStyle.CalcSize(new GUIContent("Class:Method ▲")).x + 16f;
             foreach (FlatRowView row in rows)
-                width = Mathf.Max(width, _drawCallTreeButtonWidth + 4f + _labelStyle.CalcSize(new GUIContent(GetMethodDisplayName(row.Entry))).x + 16f);
+                width = Mathf.Max(width, _drawCallTreeButtonWidth + CallTreeButtonGap + _labelStyle.CalcSize(new GUIContent(GetMethodDisplayName(row.Entry))).x + 16f);
             return Mathf.Clamp(Mathf.Ceil(width), MethodColumnMinWidth, MethodColumnMaxWidth);
         }
 
@@ -573,8 +573,8 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             }
             // The method text cell is narrowed by the button and 4 px gap, so the row still totals
             // _drawMethodColumnWidth, matching CalculateMethodColumnWidth.
-            x += _drawCallTreeButtonWidth + 4f;
-            DrawCell(ref x, yy, _drawMethodColumnWidth - _drawCallTreeButtonWidth - 4f, rowHeight, GetMethodDisplayName(entry), _labelStyle, entry.Tooltip);
+            x += _drawCallTreeButtonWidth + CallTreeButtonGap;
+            DrawCell(ref x, yy, _drawMethodColumnWidth - _drawCallTreeButtonWidth - CallTreeButtonGap, rowHeight, GetMethodDisplayName(entry), _labelStyle, entry.Tooltip);
             y += rowHeight;
         }
 

@@ -82,7 +82,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             double recordedMs = _excludeMeasuredNestedCalls ? selfMs : elapsedMs;
             // Only calls of at least 1 ms are checked. A sample is flagged when any of the three
             // generation counts differs from the last observed values.
-            bool coincidentGc = elapsedMs >= 1.0 && (GC.CollectionCount(0) != _lastObservedGc0 || GC.CollectionCount(1) != _lastObservedGc1 || GC.CollectionCount(2) != _lastObservedGc2);
+            bool coincidentGc = elapsedMs >= GcCheckMinSampleMs && (GC.CollectionCount(0) != _lastObservedGc0 || GC.CollectionCount(1) != _lastObservedGc1 || GC.CollectionCount(2) != _lastObservedGc2);
             // A skipped sample updates neither statistic nor the node counters, although the
             // parent frame has already been credited with its ticks.
             if (coincidentGc && _ignoreGcAllocations) { _ignoredGcSamples++; return; }
@@ -270,8 +270,8 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             _drawCallTreeButtonWidth=Mathf.Ceil(Mathf.Max(72f,_compactButtonStyle.CalcSize(new GUIContent("Call tree")).x+4f));
             // Each width must fit its longest header text, including the sort arrow, and a sample
             // of the widest expected value.
-            _drawTimeColumnWidth=CalculateHeaderAwareWidth(82f,"raw max ▼","2nd max ▼","3rd max ▼","avg >p99 ▼","p99 ▼","avg >p95 ▼","p95 ▼","000.000!");
-            _drawCountColumnWidth=CalculateHeaderAwareWidth(82f,"> p99 ▼","> p95 ▼","samples ▼","gc samples ▼","9999999+");
+            _drawTimeColumnWidth=CalculateHeaderAwareWidth(TimeColumnWidth,"raw max ▼","2nd max ▼","3rd max ▼","avg >p99 ▼","p99 ▼","avg >p95 ▼","p95 ▼","000.000!");
+            _drawCountColumnWidth=CalculateHeaderAwareWidth(CountColumnWidth,"> p99 ▼","> p95 ▼","samples ▼","gc samples ▼","9999999+");
             _drawAvgTimeColumnWidth=CalculateHeaderAwareWidth(AvgTimeColumnWidth,"ms per frame ▼","000.000");
             _drawAvgCountColumnWidth=CalculateHeaderAwareWidth(AvgCountColumnWidth,"calls per frame ▼","9999999+");
             _drawAvgCallColumnWidth=CalculateHeaderAwareWidth(AvgCallColumnWidth,"avg call ▼","999.99 us");

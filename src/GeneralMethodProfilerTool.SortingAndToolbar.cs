@@ -250,11 +250,11 @@ internal sealed partial class GeneralMethodProfilerTool
         // Requiring ThirdMaxMs above zero stops a zero third max from passing the ratio test
         // trivially, since 0 × 4 is 0. The sample count check makes sure three samples exist for a
         // third maximum.
-        bool statisticalOutlier = max.RawMaxMs >= 8.0 &&
+        bool statisticalOutlier = max.RawMaxMs >= IsolatedRawMaxMinMs &&
                                   max.WindowSampleCount >= 3 &&
                                   max.ThirdMaxMs > 0.0 &&
-                                  max.RawMaxMs >= max.ThirdMaxMs * 4.0;
-        bool gcAssociated = max.RawMaxMs >= 8.0 && max.GcSampleCount > 0;
+                                  max.RawMaxMs >= max.ThirdMaxMs * IsolatedRawMaxMultiplier;
+        bool gcAssociated = max.RawMaxMs >= IsolatedRawMaxMinMs && max.GcSampleCount > 0;
         return statisticalOutlier || gcAssociated;
     }
 
