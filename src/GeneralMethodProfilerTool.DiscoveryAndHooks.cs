@@ -43,22 +43,22 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
                 // Starting at the negative scroll offset shifts the header left by the same amount
                 // as the tree body, while the group clips whatever falls outside the row.
                 float x = -_treeScroll.x;
-                DrawTreeHeaderCell(ref x, TreeNameWidth, "Context / method", "Full runtime path; hover a row to inspect its complete signature.", TreeSortColumn.Name);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "calls (all)", "Accepted calls in this context since reset.", TreeSortColumn.Calls);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "total ms", "Inclusive total in this context since reset.", TreeSortColumn.Inclusive);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "avg ms", "Mean inclusive invocation time since reset.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "avg self", "Mean self time since reset. Measured direct children are subtracted.", TreeSortColumn.Self);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "max self", "Largest self duration since reset.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "last self", "Self duration of the last accepted call.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "samples 60s", "Accepted samples in the rolling 60-second window.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "raw max", "Slowest inclusive invocation in the rolling 60-second window.", TreeSortColumn.RawMax);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "2nd max", "Second-slowest inclusive invocation in the rolling window.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "3rd max", "Third-slowest inclusive invocation in the rolling window.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "p95", "Approximate p95 inclusive duration in the rolling window.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "p99", "Approximate p99 inclusive duration in the rolling window.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "gc samples", "GC-associated samples in the rolling window; zero when GC samples are discarded.", null);
-                DrawTreeHeaderCell(ref x, TreeNumberWidth, "children", "Recorded direct child contexts, including zero-sample structural nodes.", null);
-                DrawTreeHeaderCell(ref x, TreeOpenWidth, "Navigate", "Open this context.", null);
+                DrawTreeHeaderCell(ref x, _treeNameWidth, "Context / method", "Full runtime path; hover a row to inspect its complete signature.", TreeSortColumn.Name);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "calls (all)", "Accepted calls in this context since reset.", TreeSortColumn.Calls);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "total ms", "Inclusive total in this context since reset.", TreeSortColumn.Inclusive);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "avg ms", "Mean inclusive invocation time since reset.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "avg self", "Mean self time since reset. Measured direct children are subtracted.", TreeSortColumn.Self);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "max self", "Largest self duration since reset.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "last self", "Self duration of the last accepted call.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "samples 60s", "Accepted samples in the rolling 60-second window.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "raw max", "Slowest inclusive invocation in the rolling 60-second window.", TreeSortColumn.RawMax);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "2nd max", "Second-slowest inclusive invocation in the rolling window.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "3rd max", "Third-slowest inclusive invocation in the rolling window.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "p95", "Approximate p95 inclusive duration in the rolling window.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "p99", "Approximate p99 inclusive duration in the rolling window.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "gc samples", "GC-associated samples in the rolling window; zero when GC samples are discarded.", null);
+                DrawTreeHeaderCell(ref x, _treeNumberWidth, "children", "Recorded direct child contexts, including zero-sample structural nodes.", null);
+                DrawTreeHeaderCell(ref x, _treeOpenWidth, "Navigate", "Open this context.", null);
             }
             finally
             {
@@ -122,27 +122,27 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             // only the method's display name. The full node path is always available as the
             // tooltip.
             string name = _treeSelectedNode == null ? view.Path : GetMethodDisplayName(view.Node.Entry);
-            DrawCell(ref x, rect.y, TreeNameWidth, rect.height, name, _labelStyle, BuildNodePath(view.Node, true));
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatSessionCount(view.Calls), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatSessionMs(view.InclusiveMs), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNameWidth, rect.height, name, _labelStyle, BuildNodePath(view.Node, true));
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatSessionCount(view.Calls), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatSessionMs(view.InclusiveMs), _labelStyle);
             // Averages are guarded against zero calls. For example, 12.5 ms over 5 calls shows
             // 2.5, and 0 calls shows 0.
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(view.Calls > 0 ? view.InclusiveMs / view.Calls : 0d), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(view.Calls > 0 ? view.SelfMs / view.Calls : 0d), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(view.MaxSelfMs), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(view.LastSelfMs), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(view.Calls > 0 ? view.InclusiveMs / view.Calls : 0d), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(view.Calls > 0 ? view.SelfMs / view.Calls : 0d), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(view.MaxSelfMs), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(view.LastSelfMs), _labelStyle);
             // The rolling-window columns all come from one MaxSnapshot, so they describe the same
             // window.
             RollingMaxSnapshot snapshot = view.Snapshot.MaxSnapshot;
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatCount(snapshot.WindowSampleCount), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatRawMax(snapshot), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(snapshot.SecondMaxMs), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(snapshot.ThirdMaxMs), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(snapshot.P95Ms), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatMs(snapshot.P99Ms), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatCount(snapshot.GcSampleCount), _labelStyle);
-            DrawCell(ref x, rect.y, TreeNumberWidth, rect.height, FormatCount(view.Node.Children.Count), _labelStyle);
-            if (GUI.Button(InsetButtonRect(new Rect(x, rect.y, TreeOpenWidth, rect.height)), "Open", _compactButtonStyle)) SelectTreeNode(view.Node);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatCount(snapshot.WindowSampleCount), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatRawMax(snapshot), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(snapshot.SecondMaxMs), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(snapshot.ThirdMaxMs), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(snapshot.P95Ms), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatMs(snapshot.P99Ms), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatCount(snapshot.GcSampleCount), _labelStyle);
+            DrawCell(ref x, rect.y, _treeNumberWidth, rect.height, FormatCount(view.Node.Children.Count), _labelStyle);
+            if (GUI.Button(InsetButtonRect(new Rect(x, rect.y, _treeOpenWidth, rect.height)), "Open", _compactButtonStyle)) SelectTreeNode(view.Node);
         }
 
         /// <summary>
@@ -483,22 +483,22 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             __state = default;
             if (token.Sequence == 0L) return;
             GeneralMethodProfilerTool tool = _instance;
-            bool sample = tool != null && tool._excludeMeasuredNestedCalls;
+            bool measureOverhead = tool != null && tool._excludeMeasuredNestedCalls;
             // The timestamp is taken before the thread and state checks when exclusion is on, so
             // those checks are counted as overhead too.
-            long finalizerStart = sample ? Stopwatch.GetTimestamp() : 0L;
+            long finalizerStart = measureOverhead ? Stopwatch.GetTimestamp() : 0L;
             if (Thread.CurrentThread.ManagedThreadId != _mainThreadId) return;
             // A generation mismatch means the stack was discarded since the prefix ran, and the
             // frame at token.Index is no longer this call's.
             if (tool == null || !tool._profilingActive || tool._app.InstrumentationSafety.RestartRequired || tool._insideHook || token.Generation != tool._generation) return;
-            if (!sample) finalizerStart = Stopwatch.GetTimestamp();
+            if (!measureOverhead) finalizerStart = Stopwatch.GetTimestamp();
             tool._insideHook = true;
             try { tool.CompleteInvocation(token, finalizerStart); }
             catch { tool._hookFailures++; tool.DiscardActiveStack(); }
             finally
             {
                 tool._insideHook = false;
-                if (sample && tool._stackDepth > 0)
+                if (measureOverhead && tool._stackDepth > 0)
                 {
                     long finished = Stopwatch.GetTimestamp();
                     // Whatever frame is on top after completion gets the finalizer's cost added to

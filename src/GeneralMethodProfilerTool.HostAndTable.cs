@@ -56,58 +56,58 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             // The constructing thread's id is kept as the main-thread id, which is compared
             // against later.
             _mainThreadId = Thread.CurrentThread.ManagedThreadId;
-            var c = app.Config;
+            var config = app.Config;
             // Each view keeps its own sort column; the persisted text is parsed for its view with
             // a fallback column (ms per frame for the one-second view, 3rd max for the 60-second
             // view).
-            _avgSortColumn = ParseSortColumn(c.GeneralMethodProfilerAvgSortColumn.Value, ProfilerView.Avg1s, TableSortColumn.AvgMsPerFrame);
-            _maxSortColumn = ParseSortColumn(c.GeneralMethodProfilerMaxSortColumn.Value, ProfilerView.MaxOver60Sec, TableSortColumn.ThirdMax);
-            _ignoreGcAllocations = c.GeneralMethodProfilerIgnoreGcAllocations.Value;
-            _excludeMeasuredNestedCalls = c.GeneralMethodProfilerExcludeMeasuredNestedCalls.Value;
-            _gradualProfilingStart = c.GeneralMethodProfilerGradualProfilingStart.Value;
+            _avgSortColumn = ParseSortColumn(config.GeneralMethodProfilerAvgSortColumn.Value, ProfilerView.Avg1s, TableSortColumn.AvgMsPerFrame);
+            _maxSortColumn = ParseSortColumn(config.GeneralMethodProfilerMaxSortColumn.Value, ProfilerView.MaxOver60Sec, TableSortColumn.ThirdMax);
+            _ignoreGcAllocations = config.GeneralMethodProfilerIgnoreGcAllocations.Value;
+            _excludeMeasuredNestedCalls = config.GeneralMethodProfilerExcludeMeasuredNestedCalls.Value;
+            _gradualProfilingStart = config.GeneralMethodProfilerGradualProfilingStart.Value;
             // Clamped to at least 1 because the header describes values divided by Target FPS; a
             // configured 0 is shown as "1".
-            _targetFpsText = Math.Max(1, c.FrameBudgetTargetFps.Value).ToString();
-            _groupByMod = c.GeneralMethodProfilerGroupByMod.Value;
+            _targetFpsText = Math.Max(1, config.FrameBudgetTargetFps.Value).ToString();
+            _groupByMod = config.GeneralMethodProfilerGroupByMod.Value;
             // Both "Avg1s" and "FrameBudget" select the one-second view; any other text, including
             // empty, selects the 60-second maximum view.
-            _profilerView = c.GeneralMethodProfilerView.Value == "Avg1s" || c.GeneralMethodProfilerView.Value == "FrameBudget" ? ProfilerView.Avg1s : ProfilerView.MaxOver60Sec;
-            _search = c.GeneralMethodSelectionSearch.Value;
-            _profilerSearch = c.GeneralMethodProfilerSearch.Value;
-            _selectedOnly = c.GeneralMethodSelectedOnly.Value;
-            _showUnavailable = c.GeneralMethodShowUnavailable.Value;
+            _profilerView = config.GeneralMethodProfilerView.Value == "Avg1s" || config.GeneralMethodProfilerView.Value == "FrameBudget" ? ProfilerView.Avg1s : ProfilerView.MaxOver60Sec;
+            _search = config.GeneralMethodSelectionSearch.Value;
+            _profilerSearch = config.GeneralMethodProfilerSearch.Value;
+            _selectedOnly = config.GeneralMethodSelectedOnly.Value;
+            _showUnavailable = config.GeneralMethodShowUnavailable.Value;
             TreeSortColumn persistedTreeSort;
             // Enum.TryParse accepts numeric strings that name no member, so IsDefined rejects
             // those; on any failure the field initializer (Inclusive) stays.
-            if (Enum.TryParse(c.GeneralMethodCallTreeSortColumn.Value, true, out persistedTreeSort) && Enum.IsDefined(typeof(TreeSortColumn), persistedTreeSort))
+            if (Enum.TryParse(config.GeneralMethodCallTreeSortColumn.Value, true, out persistedTreeSort) && Enum.IsDefined(typeof(TreeSortColumn), persistedTreeSort))
                 _treeSortColumn = persistedTreeSort;
-            _maxTreeNodes = c.GeneralMethodMaxTreeNodes.Value;
+            _maxTreeNodes = config.GeneralMethodMaxTreeNodes.Value;
             // The stack of invocation frames is allocated once, with its length fixed by the
             // configured maximum call depth.
-            _callStack = new InvocationFrame[c.GeneralMethodMaxCallDepth.Value];
-            var mw = new Vector2(760f, 420f);
+            _callStack = new InvocationFrame[config.GeneralMethodMaxCallDepth.Value];
+            var mainMinimumSize = new Vector2(760f, 420f);
             // The main window has a 760x420 minimum; the window manager chooses the default size
             // from the 650 hint and that minimum.
-            var msize = _windows.GetDefaultToolWindowSize(650f, mw);
+            var mainSize = _windows.GetDefaultToolWindowSize(650f, mainMinimumSize);
             // The position and size config entries are handed to the window so its placement is
             // restored and saved through config.
             _mainWindow = _windows.Register(new ProfilerWindow(
                 "ValheimProfiler.GeneralMethodProfiler",
                 DisplayTitle,
                 new Rect(ValheimProfilerConfig.DefaultGeneralMethodWindowPosition,
-                    msize),
-                mw, true, false,
-                DrawWindow, c.GeneralMethodWindowPosition,
-                c.GeneralMethodWindowSize));
-            var cw = new Vector2(800f, 520f);
+                    mainSize),
+                mainMinimumSize, true, false,
+                DrawWindow, config.GeneralMethodWindowPosition,
+                config.GeneralMethodWindowSize));
+            var callTreeMinimumSize = new Vector2(800f, 520f);
             _callTreeWindow = _windows.Register(new ProfilerWindow(
                 "ValheimProfiler.GeneralMethodProfiler.CallTree",
                 "General Method Profiler - Call tree",
                 new Rect(ValheimProfilerConfig.DefaultGeneralCallTreeWindowPosition,
-                    _windows.GetDefaultToolWindowSize(650f, cw)),
-                cw, true, false,
-                DrawCallTreeWindow, c.GeneralCallTreeWindowPosition,
-                c.GeneralCallTreeWindowSize));
+                    _windows.GetDefaultToolWindowSize(650f, callTreeMinimumSize)),
+                callTreeMinimumSize, true, false,
+                DrawCallTreeWindow, config.GeneralCallTreeWindowPosition,
+                config.GeneralCallTreeWindowSize));
             // The clock and GC baseline are seeded before the analytics thread starts, so the
             // thread's first reads see real values; _instance is published only after everything
             // is built.
@@ -289,9 +289,9 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
         /// Call-tree column widths are fields rather than constants, so they can change at run
         /// time.
         /// </summary>
-        private float TreeNameWidth = 440f;
-        private float TreeNumberWidth = 102f;
-        private float TreeOpenWidth = 72f;
+        private float _treeNameWidth = 440f;
+        private float _treeNumberWidth = 102f;
+        private float _treeOpenWidth = 72f;
 
         private string _search = string.Empty;
         private string _profilerSearch = string.Empty;
@@ -509,13 +509,13 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             bool expanded;
             lock (_lock) { _groupExpanded.TryGetValue(group.GroupId, out expanded); }
             float x = contentRect.x;
-            float yy = contentRect.y + y;
-            Rect toggleRect = InsetGroupToggleRect(new Rect(x, yy, GroupToggleWidth, rowHeight));
+            float rowY = contentRect.y + y;
+            Rect toggleRect = InsetGroupToggleRect(new Rect(x, rowY, GroupToggleWidth, rowHeight));
             bool toggleChanged = GUI.Button(toggleRect, expanded ? "▼" : "▶", _compactButtonStyle);
             x += GroupToggleWidth;
             float labelWidth = _drawModColumnWidth - GroupToggleWidth;
             // The tooltip always holds the full group name, even when the label is shortened.
-            toggleChanged |= GUI.Button(new Rect(x, yy, labelWidth, rowHeight), new GUIContent(GetGroupDisplayName(group), group.GroupName), _groupLabelStyle);
+            toggleChanged |= GUI.Button(new Rect(x, rowY, labelWidth, rowHeight), new GUIContent(GetGroupDisplayName(group), group.GroupName), _groupLabelStyle);
             x += labelWidth;
             if (toggleChanged)
             {
@@ -524,17 +524,17 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             }
             if (_profilerView == ProfilerView.Avg1s)
             {
-                DrawCell(ref x, yy, _drawAvgTimeColumnWidth, rowHeight, FormatMs(group.Summary.Avg1sMsPerFrame), _labelStyle);
-                DrawCell(ref x, yy, _drawAvgCountColumnWidth, rowHeight, FormatCount(group.Summary.Avg1sCallsPerFrame), _labelStyle);
-                DrawCell(ref x, yy, _drawAvgCallColumnWidth, rowHeight, FormatAverageCall(group.Summary.Avg1sAverageCallMs), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgTimeColumnWidth, rowHeight, FormatMs(group.Summary.Avg1sMsPerFrame), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgCountColumnWidth, rowHeight, FormatCount(group.Summary.Avg1sCallsPerFrame), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgCallColumnWidth, rowHeight, FormatAverageCall(group.Summary.Avg1sAverageCallMs), _labelStyle);
             }
             else
             {
-                DrawMaxColumns(ref x, yy, rowHeight, group.Summary.Max);
+                DrawMaxColumns(ref x, rowY, rowHeight, group.Summary.Max);
             }
             // Empty class and method cells keep the following columns aligned with the header.
-            DrawCell(ref x, yy, _drawClassColumnWidth, rowHeight, string.Empty, _labelStyle);
-            DrawCell(ref x, yy, _drawMethodColumnWidth, rowHeight, string.Empty, _labelStyle);
+            DrawCell(ref x, rowY, _drawClassColumnWidth, rowHeight, string.Empty, _labelStyle);
+            DrawCell(ref x, rowY, _drawMethodColumnWidth, rowHeight, string.Empty, _labelStyle);
             y += rowHeight;
         }
 
@@ -548,23 +548,23 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             if (!RowVisible(y, rowHeight, visibleTop, visibleBottom)) { y += rowHeight; return; }
             GeneralMethodEntry entry = row.Entry;
             float x = contentRect.x;
-            float yy = contentRect.y + y;
-            DrawCell(ref x, yy, _drawModColumnWidth, rowHeight, grouped ? string.Empty : GetModName(entry), _labelStyle, entry.Tooltip);
+            float rowY = contentRect.y + y;
+            DrawCell(ref x, rowY, _drawModColumnWidth, rowHeight, grouped ? string.Empty : GetModName(entry), _labelStyle, entry.Tooltip);
             if (_profilerView == ProfilerView.Avg1s)
             {
-                DrawCell(ref x, yy, _drawAvgTimeColumnWidth, rowHeight, FormatMs(row.Snapshot.Avg1sMsPerFrame), _labelStyle);
-                DrawCell(ref x, yy, _drawAvgCountColumnWidth, rowHeight, FormatCount(row.Snapshot.Avg1sCallsPerFrame), _labelStyle);
-                DrawCell(ref x, yy, _drawAvgCallColumnWidth, rowHeight, FormatAverageCall(row.Snapshot.Avg1sAverageCallMs), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgTimeColumnWidth, rowHeight, FormatMs(row.Snapshot.Avg1sMsPerFrame), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgCountColumnWidth, rowHeight, FormatCount(row.Snapshot.Avg1sCallsPerFrame), _labelStyle);
+                DrawCell(ref x, rowY, _drawAvgCallColumnWidth, rowHeight, FormatAverageCall(row.Snapshot.Avg1sAverageCallMs), _labelStyle);
             }
             else
             {
-                DrawMaxColumns(ref x, yy, rowHeight, row.Snapshot.MaxSnapshot);
+                DrawMaxColumns(ref x, rowY, rowHeight, row.Snapshot.MaxSnapshot);
             }
-            DrawCell(ref x, yy, _drawClassColumnWidth, rowHeight, GetClassName(entry), _labelStyle, entry.Tooltip);
+            DrawCell(ref x, rowY, _drawClassColumnWidth, rowHeight, GetClassName(entry), _labelStyle, entry.Tooltip);
             // The toggle shows as on only when the tree window is visible and showing this entry.
             // Switching it on routes to ShowInCallTree; switching it off hides the tree window.
             bool treeShown = _callTreeWindow.RequestedVisible && ReferenceEquals(_treeSelectedMethod, entry);
-            Rect treeButtonRect = InsetButtonRect(new Rect(x, yy, _drawCallTreeButtonWidth, rowHeight));
+            Rect treeButtonRect = InsetButtonRect(new Rect(x, rowY, _drawCallTreeButtonWidth, rowHeight));
             bool treeRequested = GUI.Toggle(treeButtonRect, treeShown, new GUIContent("Call tree", "Show or hide recorded calling contexts, then navigate to their root, parent or children."), _compactButtonStyle);
             if (treeRequested != treeShown)
             {
@@ -574,7 +574,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             // The method text cell is narrowed by the button and 4 px gap, so the row still totals
             // _drawMethodColumnWidth, matching CalculateMethodColumnWidth.
             x += _drawCallTreeButtonWidth + CallTreeButtonGap;
-            DrawCell(ref x, yy, _drawMethodColumnWidth - _drawCallTreeButtonWidth - CallTreeButtonGap, rowHeight, GetMethodDisplayName(entry), _labelStyle, entry.Tooltip);
+            DrawCell(ref x, rowY, _drawMethodColumnWidth - _drawCallTreeButtonWidth - CallTreeButtonGap, rowHeight, GetMethodDisplayName(entry), _labelStyle, entry.Tooltip);
             y += rowHeight;
         }
 

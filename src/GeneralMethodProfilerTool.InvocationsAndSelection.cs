@@ -86,14 +86,14 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             // A skipped sample updates neither statistic nor the node counters, although the
             // parent frame has already been credited with its ticks.
             if (coincidentGc && _ignoreGcAllocations) { _ignoredGcSamples++; return; }
-            int frame32 = Time.frameCount; float now = Time.realtimeSinceStartup; SetCurrentRealtime(now);
-            AddSample(frame.Entry.Stat, recordedMs, frame32, now, coincidentGc);
+            int frameCount = Time.frameCount; float now = Time.realtimeSinceStartup; SetCurrentRealtime(now);
+            AddSample(frame.Entry.Stat, recordedMs, frameCount, now, coincidentGc);
             // Frames without a node, for example because the tree limit was hit, only update the
             // method statistic.
             if (frame.Node == null) return;
             var node = frame.Node;
             if (node.Stat == null) node.Stat = new RollingProfilerStat(true);
-            AddSample(node.Stat, recordedMs, frame32, now, coincidentGc);
+            AddSample(node.Stat, recordedMs, frameCount, now, coincidentGc);
             node.Calls++; node.InclusiveMs += elapsedMs; node.SelfMs += selfMs; node.LastSelfMs = selfMs; node.MaxSelfMs = Math.Max(node.MaxSelfMs, selfMs);
         }
 
@@ -108,8 +108,8 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             GUILayout.BeginHorizontal();
             // The incoming enabled state is saved so each button group can narrow it and it can be
             // restored afterwards.
-            bool onlyControlsEnabled = GUI.enabled;
-            bool controlsEnabled = onlyControlsEnabled && !IsTransitioning;
+            bool wasEnabled = GUI.enabled;
+            bool controlsEnabled = wasEnabled && !IsTransitioning;
             // The list can only be loaded or refreshed while profiling is inactive and no
             // transition is running.
             GUI.enabled = controlsEnabled && !_profilingActive;
@@ -121,7 +121,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             // Apply is only clickable when the selection differs from the saved one.
             GUI.enabled = controlsEnabled && _selectionDirty;
             if (GUILayout.Button(new GUIContent("Apply selection", "Save the selection. Restart active profiling with fresh statistics and call contexts."), _selectionDirty ? _theme.AccentButtonStyle : GUI.skin.button, GUILayout.Width(130f))) ApplySelection();
-            GUI.enabled = onlyControlsEnabled;
+            GUI.enabled = wasEnabled;
             GUILayout.FlexibleSpace(); Label("Selected: " + _selectedMethodCount, GUILayout.Width(115f));
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
@@ -283,9 +283,9 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             float valueWidths=_profilerView==ProfilerView.Avg1s ? _drawAvgTimeColumnWidth+_drawAvgCountColumnWidth+_drawAvgCallColumnWidth : _drawTimeColumnWidth*7f+_drawCountColumnWidth*4f;
             // The method column takes whatever space is left after the fixed columns, but never
             // less than MethodColumnMinWidth. The available width is treated as at least 300.
-            float fixedWidth=_drawModColumnWidth+valueWidths+_drawClassColumnWidth; float contentAvailable=Mathf.Max(300f,MainWindowWidth-WindowHorizontalPadding); float minimumInternal=Mathf.Max(MethodColumnMinWidth,contentAvailable-fixedWidth);
+            float fixedWidth=_drawModColumnWidth+valueWidths+_drawClassColumnWidth; float contentAvailable=Mathf.Max(300f,MainWindowWidth-WindowHorizontalPadding); float minimumMethodWidth=Mathf.Max(MethodColumnMinWidth,contentAvailable-fixedWidth);
             // The layout inputs are stored so the early-return check can detect the next change.
-            _drawMethodColumnWidth=Mathf.Max(minimumInternal,CalculateMethodColumnWidth(rows)); _drawContentWidth=fixedWidth+_drawMethodColumnWidth; _lastLayoutWindowWidth=MainWindowWidth; _lastLayoutProfilerView=_profilerView; _lastLayoutGroupByMod=_groupByMod;_lastLayoutSkin=GUI.skin;_layoutMetricsDirty=false;
+            _drawMethodColumnWidth=Mathf.Max(minimumMethodWidth,CalculateMethodColumnWidth(rows)); _drawContentWidth=fixedWidth+_drawMethodColumnWidth; _lastLayoutWindowWidth=MainWindowWidth; _lastLayoutProfilerView=_profilerView; _lastLayoutGroupByMod=_groupByMod;_lastLayoutSkin=GUI.skin;_layoutMetricsDirty=false;
         }
 
         /// <summary>

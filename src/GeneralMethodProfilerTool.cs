@@ -457,7 +457,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             _nextViewRefreshTime = now + refreshInterval;
         }
 
-        private float TreeContentWidth => TreeNameWidth + (TreeNumberColumns * TreeNumberWidth) + TreeOpenWidth;
+        private float TreeContentWidth => _treeNameWidth + (TreeNumberColumns * _treeNumberWidth) + _treeOpenWidth;
 
         /// <summary>
         /// A method with exactly one recorded context opens straight at that node. Otherwise the
@@ -499,10 +499,10 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
             if (!ReferenceEquals(_treeLayoutSkin, GUI.skin))
             {
                 _treeLayoutSkin = GUI.skin;
-                TreeNumberWidth = CalculateHeaderAwareWidth(102f, "samples 60s", "gc samples",
+                _treeNumberWidth = CalculateHeaderAwareWidth(102f, "samples 60s", "gc samples",
                     "9999999.999");
-                TreeOpenWidth = CalculateHeaderAwareWidth(72f, "Navigate", "Open");
-                TreeNameWidth = CalculateHeaderAwareWidth(440f, "Context / method");
+                _treeOpenWidth = CalculateHeaderAwareWidth(72f, "Navigate", "Open");
+                _treeNameWidth = CalculateHeaderAwareWidth(440f, "Context / method");
             }
 
             // Refreshing once here and again after the navigation buttons means a click in this
