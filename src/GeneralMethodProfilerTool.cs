@@ -568,8 +568,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
                 GUILayout.Label(
                     "Each row is a distinct full runtime path. Session totals persist until reset; rolling columns cover 60 seconds.",
                     _helpLabelStyle);
-                List<TreeNodeView> contexts = _treeContexts;
-                if (contexts.Count == 0)
+                if (_treeContexts.Count == 0)
                 {
                     GUILayout.Label("No call contexts were retained for this method. Trigger it after starting capture, or check the node/depth limits.", _helpLabelStyle);
                     return;
@@ -584,8 +583,7 @@ namespace ValheimProfiler.Tools.GeneralMethodProfiler
                 else
                     DrawNodeSummary("Current", _treeCurrentView);
                 HeaderLabel("Direct children - select Open to navigate down");
-                List<TreeNodeView> children = _treeChildren;
-                if (children.Count == 0)
+                if (_treeChildren.Count == 0)
                 {
                     GUILayout.Label(
                         "No recorded children. Unselected, unavailable or capped descendants are not represented; this does not prove the method calls nothing else.",
